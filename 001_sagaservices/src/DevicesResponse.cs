@@ -16,6 +16,7 @@ namespace saga_services
             public string kind { get; set; }
             public string subkind { get; set; }
             public string serial { get; set; }
+            public string ip { get; set; }
         }
 
         public List<Data> data { get; set; }

@@ -25,6 +25,22 @@ namespace saga_services
         public static string base64EncodedAuthenticationString;
         public static List<Device> devices;
 
+        static void Main(string[] args)
+        {
+            LoadArgs(args);
+            if (env == EnvType.dev)
+            {
+                uri_base = "https://api-dev.example";
+            }
+            devices = new List<Device>();
+
+            RemoteEventsManager.Init();
+            FinderDeviceNetworkManager.Init();
+            DataSenderManager.Init();
+
+            Console.Read();
+        }
+
         public static async Task GetDevicesFromServer()
         {
             var handler = new HttpClientHandler()
@@ -55,7 +71,7 @@ namespace saga_services
             {
                 foreach (var item in results.data)
                 {
-                    devices.Add(new Device { type = item.kind, model = item.subkind, serial = item.serial });
+                    devices.Add(new Device { type = item.kind, model = item.subkind, serial = item.serial, ip = item.ip });
                     Console.WriteLine("Tipo: " + item.kind);
                     Console.WriteLine("Modelo: " + item.subkind);
                     Console.WriteLine("Serial: " + item.serial);

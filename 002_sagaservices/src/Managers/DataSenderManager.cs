@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,7 +12,7 @@ namespace saga_services.Managers
     public class DataSenderManager
     {
 
-        static string LastRec = "";
+        static Dictionary<string, string> LastRec = new Dictionary<string, string>();
         public static void Init()
         {
             Console.WriteLine("Starting Data Sender Manager...");
@@ -30,15 +31,15 @@ namespace saga_services.Managers
                         string rec = GetRecJson(uri + "/rec.json");
                         try
                         {
-                            if (LastRec != rec && rec != "")
+                            if (LastRec.GetValueOrDefault(device.serial) != rec && rec != "")
                             {
-                                LastRec = rec;
+                                LastRec[device.serial] = rec;
                                 Console.WriteLine("<-- Data rec send...");
                                 WebRequest request = WebRequest.Create(Program.uri_base + "/service/devices/internal/cash-history/" + device.serial + "?version=v1");
                                 request.Method = "POST";
                                 //Headers
                                 request.Headers["Authorization"] = "Basic " + Program.base64EncodedAuthenticationString;
-                                string dataString = LastRec;
+                                string dataString = rec;
                                 byte[] byteArray = Encoding.UTF8.GetBytes(dataString);
                                 request.ContentType = "application/json";
                                 request.ContentLength = byteArray.Length;
@@ -70,9 +71,9 @@ namespace saga_services.Managers
 
                         try
                         {
-                            if (LastRec != rec && rec != "")
+                            if (LastRec.GetValueOrDefault(device.serial) != rec && rec != "")
                             {
-                                LastRec = rec;
+                                LastRec[device.serial] = rec;
                                 Console.WriteLine("<-- Data rec send...");
                                 WebRequest request = WebRequest.Create(Program.uri_base + "/service/devices/internal/custom/cash-history/" + device.serial + "?version=v1&invoice=" + rec);
                                 request.Method = "POST";
