@@ -48,7 +48,7 @@ namespace saga_services
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
 
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             client.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/json");
             client.BaseAddress = new Uri(uri_base);

@@ -1,7 +1,7 @@
 // Stand-in for the company's API and update host (HTTPS on 127.0.0.1:443) and for an EPSON
 // (127.0.0.5:80) and a CUSTOM (127.0.0.6:80) fiscal printer. Started by stubs/run.
 // Answers come from the files under STUB_DATA; each request is appended as one line
-// "METHOD path?query body" to STUB_RECEIVED.
+// "METHOD path?query body" to STUB_RECEIVED. Posted logs must be JSON, as their content type says.
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -65,6 +65,15 @@ app.Run(async context =>
     {
         string authorization = request.Headers.Authorization.ToString();
         context.Response.StatusCode = authorization.StartsWith("Basic ") && authorization.Length > 6 ? 200 : 401;
+        try
+        {
+            if (path.EndsWith("/sagaModules/logs"))
+                System.Text.Json.JsonDocument.Parse(body).Dispose();
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            context.Response.StatusCode = 400;
+        }
         return;
     }
     else if (path == "/saga_services/saga-services-update.zip")

@@ -6,7 +6,7 @@ using Xunit;
 namespace saga_services.Tests
 {
     // Part 001 started once in this process through its entry point, with its queue and logs in a
-    // temporary folder and the culture that the README's start sets.
+    // temporary folder and a culture whose decimal separator is a dot.
     public class ServiceFixture
     {
         public readonly string root = Directory.CreateTempSubdirectory("saga-001-").FullName + "/";
@@ -20,10 +20,11 @@ namespace saga_services.Tests
             DataManager.logFilePath = root + "logs/";
             Directory.CreateDirectory(DataManager.dataPath);
             Directory.CreateDirectory(DataManager.logFilePath);
-            File.WriteAllText(DataManager.logFilePath + "files.txt", "pos\n");
-            File.WriteAllText(DataManager.logFilePath + "pos.log", "log line one\nlog line two\n");
+            File.WriteAllText(DataManager.logFilePath + "files.txt", "pos\nstuck\n");
+            File.WriteAllText(DataManager.logFilePath + "pos.log", "{\"line\":\"one\"}\n{\"line\":\"two\"}\n");
+            File.WriteAllText(DataManager.logFilePath + "stuck.log", "{\"line\":\"cut\n");
 
-            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("pt-BR");
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
             writer = TextWriter.Synchronized(new StringWriter(output));
             Console.SetOut(writer);
             Console.SetIn(new StringReader(""));
@@ -124,22 +125,25 @@ namespace saga_services.Tests
         }
 
         [Fact]
-        public void Logs_AreSentLineByLine_AndSentLogsGo()
+        public void Logs_AreSentLineByLine_SentLogsGo_RefusedLinesStay()
         {
             Assert.True(Stubs.WaitUntil(() => !File.Exists(DataManager.logFilePath + "pos.log"), service.SecondsToUpdateTick));
-            Assert.Equal(1, Stubs.Received("POST /data-gateway/1.0.0/sagaModules/logs log line one"));
-            Assert.Equal(1, Stubs.Received("POST /data-gateway/1.0.0/sagaModules/logs log line two"));
-            Assert.DoesNotContain("pos", File.ReadAllLines(DataManager.logFilePath + "files.txt"));
+            Assert.Equal(1, Stubs.Received("POST /data-gateway/1.0.0/sagaModules/logs {\"line\":\"one\"}"));
+            Assert.Equal(1, Stubs.Received("POST /data-gateway/1.0.0/sagaModules/logs {\"line\":\"two\"}"));
+            Assert.Equal(new[] { "stuck" }, File.ReadAllLines(DataManager.logFilePath + "files.txt"));
+            Assert.Equal(new[] { "{\"line\":\"cut" }, File.ReadAllLines(DataManager.logFilePath + "stuck.log"));
         }
 
         [Fact]
-        public void DataUpdate_DownloadsTheListedFiles_InsideDataPathOnly()
+        public void DataUpdate_RunsAfterRefusedLogs_DownloadsTheListedFiles_InsideDataPathOnly()
         {
             string served = File.ReadAllText(Stubs.Data + "api/public/sagaService/settings.json");
             string settings = DataManager.dataPath + "settings.json";
             Assert.True(Stubs.WaitUntil(() => File.Exists(settings) && File.ReadAllText(settings) == served, service.SecondsToUpdateTick));
             Assert.False(File.Exists(service.root + "escape.txt"));
             Assert.Equal(0, Stubs.Received("escape.txt"));
+            // the version is read with a dot and kept, so the next tick downloads nothing again
+            Assert.True(Stubs.WaitUntil(() => UpdateManager.currentVersion == 1.3, 10));
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using StackExchange.Redis;
@@ -191,17 +193,39 @@ namespace saga_services.Tests
         {
             string manifest = Stubs.Data + "api/saga_services/manifest.txt";
             string current = File.ReadAllText(manifest);
+            string helper = "/home/operator/Desktop/UpdateHelper/UpdateHelper/bin/Debug/net5.0/UpdateHelper";
+            UnixFileMode mode = File.GetUnixFileMode(helper);
+            var stalled = new TcpListener(IPAddress.Loopback, 0);
+            // a culture whose decimal separator is a comma
+            Environment.SetEnvironmentVariable("LANG", "fr_FR.UTF-8");
             using var service = new Service("env=dev", "uuid=STORE-2");
+            Environment.SetEnvironmentVariable("LANG", null);
             try
             {
                 Assert.True(service.WaitFor("Already running latest version", 90));
-                File.WriteAllText(manifest, "2" + current.Substring(current.IndexOf(" ")));
+
+                // a download that outlasts the 60-second tick is not started again meanwhile
+                stalled.Start();
+                File.WriteAllText(manifest, "2 http://127.0.0.1:" + ((IPEndPoint)stalled.LocalEndpoint).Port + "/saga-services-update.zip");
+                Assert.True(service.WaitFor("Starting update...", 90));
+                Thread.Sleep(70000);
+                Assert.Single(Regex.Matches(service.Output, "Starting update"));
+                stalled.Stop();
+
+                // a failing UpdateHelper leaves the service running
+                File.SetUnixFileMode(helper, UnixFileMode.UserRead);
+                File.WriteAllText(manifest, "1.5" + current.Substring(current.IndexOf(" ")));
+                Assert.True(service.WaitFor("Update failed, returning...", 90));
+                Assert.False(service.Exits(1));
+                File.SetUnixFileMode(helper, mode);
                 Assert.True(service.Exits(90));
                 Assert.Contains("Started updater\nStopping saga-service\n", service.Output);
                 Assert.Equal(1, Stubs.Received("UpdateHelper dev STORE-2 /home/operator/Desktop/update/saga-service-update/saga-services/bin/Debug/net5.0/saga-services"));
             }
             finally
             {
+                stalled.Stop();
+                File.SetUnixFileMode(helper, mode);
                 File.WriteAllText(manifest, current);
             }
         }

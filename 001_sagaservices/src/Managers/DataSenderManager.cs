@@ -21,6 +21,7 @@ namespace saga_services.Managers
 
         private static async void OnTimedEventQueue(object source, System.Timers.ElapsedEventArgs e)
         {
+            timer.Stop();
             List<string> files = DataManager.getFilesInDir(DataManager.dataPath);
             if (files.Count > 0)
             {
@@ -41,6 +42,7 @@ namespace saga_services.Managers
                     DataManager.deleteDataFromQueue(dataPath);
                 }
             }
+            timer.Start();
         }
     }
 }

@@ -49,7 +49,7 @@ namespace saga_services.Managers
                         continue;
                     string script = "ping -c1 -W1 " + device.ip + " | grep -oP '(?<=time=)[0-9.]+(?= ms)'";
                     shellProc.Arguments = "-c \"" + script + "\"";
-                    Process shell = Process.Start(shellProc);
+                    using Process shell = Process.Start(shellProc);
                     shell.WaitForExit();
                     string ping;
                     ping = shell.StandardOutput.ReadToEnd();

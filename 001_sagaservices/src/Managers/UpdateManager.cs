@@ -10,6 +10,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Timers;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace saga_services.Managers
 {
@@ -48,12 +49,14 @@ namespace saga_services.Managers
                         ClientCertificateOptions = ClientCertificateOption.Manual
                     };
 
-                    HttpClient client = new HttpClient(handler);
+                    using HttpClient client = new HttpClient(handler);
                     client.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/json");
                     client.BaseAddress = new Uri(Program.uri_base);
 
-                    while (await DataManager.CountFilesInDir(DataManager.logFilePath) > 0)
+                    bool sent = true;
+                    while (sent && await DataManager.CountFilesInDir(DataManager.logFilePath) > 0)
                     {
+                        sent = false;
                         try
                         {
                             string path_logf = DataManager.logFilePath + "files.txt";
@@ -87,6 +90,7 @@ namespace saga_services.Managers
                                                 if (ret_error == 200)
                                                 {
                                                     DataManager.deleteFileInContent(path_log, node);
+                                                    sent = true;
                                                 }
                                             }
                                             catch (Exception err)
@@ -100,6 +104,7 @@ namespace saga_services.Managers
                                     {
                                         DataManager.deleteFileInLog(fileName);
                                         File.Delete(path_log);
+                                        sent = true;
                                     }
                                 }
                             }
@@ -121,7 +126,7 @@ namespace saga_services.Managers
                     {
                         ClientCertificateOptions = ClientCertificateOption.Manual
                     };
-                    HttpClient httpClient = new HttpClient(handler);
+                    using HttpClient httpClient = new HttpClient(handler);
 
                     using var checkVersionRequest = new HttpRequestMessage(HttpMethod.Get, Program.uri_base + "/public/sagaService/version.json");
                     using var checkVersionResponse = httpClient.Send(checkVersionRequest);
@@ -129,7 +134,8 @@ namespace saga_services.Managers
 
                     try
                     {
-                        if (Convert.ToDouble(newVersion.Replace(".", ",")) > currentVersion)
+                        double version = Convert.ToDouble(newVersion, CultureInfo.InvariantCulture);
+                        if (version > currentVersion)
                         {
                             using var request = new HttpRequestMessage(HttpMethod.Get, Program.uri_base + "/public/sagaService/update.json");
                             using var response = httpClient.Send(request);
@@ -162,6 +168,7 @@ namespace saga_services.Managers
                                     }
                                 }
                             }
+                            currentVersion = version;
                         }
                     }
                     catch (Exception err)

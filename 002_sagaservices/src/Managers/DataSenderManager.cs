@@ -127,7 +127,7 @@ namespace saga_services.Managers
         {
             try
             {
-                String serialReader="none";
+                String serialReader="";
 
                 WebRequest request = WebRequest.Create(uri);
                 request.Method = "POST";

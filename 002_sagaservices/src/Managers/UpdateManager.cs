@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.Net;
 using System.Threading.Tasks;
@@ -21,7 +22,7 @@ namespace saga_services.Managers
                         web.Headers.Add("User-Agent: Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; WOW64; Trident/5.0)");
                         web.DownloadFile(url, path);
                     }
-                    catch (Exception err) { Console.WriteLine(err); }
+                    catch (Exception err) { Console.WriteLine(err); throw; }
                 }
             });
             return task;
@@ -35,7 +36,7 @@ namespace saga_services.Managers
             timer.Enabled = true;
             timer.Elapsed += async (object source, ElapsedEventArgs e) =>
             {
-
+                timer.Stop();
                 RunCommand("rm -r /home/operator/Desktop/update");
 
                 string readText;
@@ -46,9 +47,9 @@ namespace saga_services.Managers
                 {
                     WebRequest request = WebRequest.Create("https://update.example/saga_services/manifest.txt");
                     request.Method = "GET";
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                    using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                     System.IO.Stream receiveStream = response.GetResponseStream();
-                    System.IO.StreamReader readStream = new System.IO.StreamReader(receiveStream, System.Text.Encoding.UTF8);
+                    using System.IO.StreamReader readStream = new System.IO.StreamReader(receiveStream, System.Text.Encoding.UTF8);
                     Console.WriteLine("Response stream received.");
                     readText = readStream.ReadToEnd();
                     response.Close();
@@ -63,12 +64,13 @@ namespace saga_services.Managers
                 {
                     Console.WriteLine(error);
                     Console.WriteLine("Update failed, returning...");
+                    timer.Start();
                     return;
                 }
 
                 Console.WriteLine(version);
                 Console.WriteLine(downloadLink);
-                double versionConverted = double.Parse(version);
+                double versionConverted = double.Parse(version, CultureInfo.InvariantCulture);
                 if (versionConverted > currentVersion)
                 {
                     Console.WriteLine("Starting update...");
@@ -89,6 +91,7 @@ namespace saga_services.Managers
                     catch (Exception err)
                     {
                         Console.WriteLine(err);
+                        timer.Start();
                         return;
                     }
                     Console.WriteLine("Extracted update...");
@@ -99,6 +102,7 @@ namespace saga_services.Managers
                     if (!ok)
                     {
                         Console.WriteLine("Update failed, returning...");
+                        timer.Start();
                         return;
                     }
 
@@ -110,6 +114,7 @@ namespace saga_services.Managers
                 else
                 {
                     Console.WriteLine("Already running latest version");
+                    timer.Start();
                     return;
                 }
             };
@@ -144,7 +149,7 @@ namespace saga_services.Managers
 
                     Console.WriteLine(results);
                     process.WaitForExit();
-                    return true;
+                    return process.ExitCode == 0;
                 }
                 catch (Exception e)
                 {
