@@ -197,9 +197,10 @@ namespace saga_services.Tests
             UnixFileMode mode = File.GetUnixFileMode(helper);
             var stalled = new TcpListener(IPAddress.Loopback, 0);
             // a culture whose decimal separator is a comma
+            string lang = Environment.GetEnvironmentVariable("LANG");
             Environment.SetEnvironmentVariable("LANG", "fr_FR.UTF-8");
             using var service = new Service("env=dev", "uuid=STORE-2");
-            Environment.SetEnvironmentVariable("LANG", null);
+            Environment.SetEnvironmentVariable("LANG", lang);
             try
             {
                 Assert.True(service.WaitFor("Already running latest version", 90));
