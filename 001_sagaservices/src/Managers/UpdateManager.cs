@@ -32,7 +32,7 @@ namespace saga_services.Managers
 
             using var contentStream = await response.Content.ReadAsStreamAsync();
             using var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
-            await contentStream.CopyToAsync(fileStream); ;
+            await contentStream.CopyToAsync(fileStream);
         }
 
         public static void Update()
@@ -64,8 +64,8 @@ namespace saga_services.Managers
                             jsonLog = jsonLog.Replace("\r", "*");
                             jsonLog = jsonLog.Replace("\n", "*");
                             jsonLog = jsonLog.Replace("**", "*");
-                            string[] files1 = jsonLog.Split("*");
-                            foreach (string fileName in files1)
+                            string[] fileNames = jsonLog.Split("*");
+                            foreach (string fileName in fileNames)
                             {
                                 if (!fileName.Equals(""))
                                 {
@@ -74,9 +74,9 @@ namespace saga_services.Managers
                                     json = json.Replace("\r", "*");
                                     json = json.Replace("\n", "*");
                                     json = json.Replace("**", "*");
-                                    string[] lines1 = json.Split("*");
+                                    string[] lines = json.Split("*");
 
-                                    foreach (string node in lines1)
+                                    foreach (string node in lines)
                                     {
                                         if (!node.Equals(""))
                                         {
@@ -85,9 +85,7 @@ namespace saga_services.Managers
                                             {
                                                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Program.base64EncodedAuthenticationString);
                                                 HttpResponseMessage response = await client.PostAsync("/data-gateway/1.0.0/sagaModules/logs", new StringContent(node, Encoding.UTF8, "application/json"));
-                                                var code = response.StatusCode;
-                                                int ret_error = (int)code;
-                                                if (ret_error == 200)
+                                                if (response.StatusCode == HttpStatusCode.OK)
                                                 {
                                                     DataManager.deleteFileInContent(path_log, node);
                                                     sent = true;
@@ -100,7 +98,7 @@ namespace saga_services.Managers
                                         }
                                     }
 
-                                    if (lines1.Length == 0 || (lines1.Length == 1 && lines1[0].Equals("")))
+                                    if (lines.Length == 0 || (lines.Length == 1 && lines[0].Equals("")))
                                     {
                                         DataManager.deleteFileInLog(fileName);
                                         File.Delete(path_log);
@@ -143,9 +141,9 @@ namespace saga_services.Managers
                             json = json.Replace("\r", "*");
                             json = json.Replace("\n", "*");
                             json = json.Replace("**", "*");
-                            string[] lines1 = json.Split("*");
+                            string[] lines = json.Split("*");
 
-                            foreach (string node in lines1)
+                            foreach (string node in lines)
                             {
                                 if (!node.Equals(""))
                                 {
@@ -154,10 +152,10 @@ namespace saga_services.Managers
                                         string path = DataManager.dataPath + node;
                                         if (!IsInsideDataPath(path))
                                             continue;
-                                        using var request1 = new HttpRequestMessage(HttpMethod.Get, Program.uri_base + "/public/sagaService/" + node);
-                                        using var response1 = httpClient.Send(request1);
+                                        using var fileRequest = new HttpRequestMessage(HttpMethod.Get, Program.uri_base + "/public/sagaService/" + node);
+                                        using var fileResponse = httpClient.Send(fileRequest);
                                         using var stream = 
-                                            await response1.Content.ReadAsStreamAsync();
+                                            await fileResponse.Content.ReadAsStreamAsync();
                                         using var fileStream =
                                             new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
                                         await stream.CopyToAsync(fileStream);
