@@ -50,7 +50,7 @@ namespace saga_services
     class Program
     {
         // 0 developer - 1 staging - 2 prod
-        public static EnvType env = (EnvType)Enum.Parse(typeof(EnvType), "dev");
+        public static EnvType env = EnvType.dev;
         public static string uri_base = "";
         public static string uuid = "none";
 
