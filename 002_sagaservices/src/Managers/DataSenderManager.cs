@@ -39,8 +39,7 @@ namespace saga_services.Managers
                                 request.Method = "POST";
                                 //Headers
                                 request.Headers["Authorization"] = "Basic " + Program.base64EncodedAuthenticationString;
-                                string dataString = rec;
-                                byte[] byteArray = Encoding.UTF8.GetBytes(dataString);
+                                byte[] byteArray = Encoding.UTF8.GetBytes(rec);
                                 request.ContentType = "application/json";
                                 request.ContentLength = byteArray.Length;
                                 Stream dataStream = request.GetRequestStream();
@@ -127,7 +126,7 @@ namespace saga_services.Managers
         {
             try
             {
-                String serialReader="";
+                String invoice="";
 
                 WebRequest request = WebRequest.Create(uri);
                 request.Method = "POST";
@@ -160,11 +159,11 @@ namespace saga_services.Managers
                     string responseFromServer = reader.ReadToEnd();
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(responseFromServer);
-                    XmlNodeList passwordList = doc.GetElementsByTagName("responseBuf");
-                    for (int i = 0; i < passwordList.Count; i++)
+                    XmlNodeList responseNodes = doc.GetElementsByTagName("responseBuf");
+                    for (int i = 0; i < responseNodes.Count; i++)
                     {
-                        serialReader = passwordList[i].InnerXml;
-                        Console.WriteLine(serialReader);
+                        invoice = responseNodes[i].InnerXml;
+                        Console.WriteLine(invoice);
 
                     }
 
@@ -176,7 +175,7 @@ namespace saga_services.Managers
            
 
 
-                return serialReader;
+                return invoice;
             } catch (Exception err)
             {
                 Console.WriteLine(err);

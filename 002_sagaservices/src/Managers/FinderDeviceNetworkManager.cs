@@ -183,10 +183,10 @@ namespace saga_services.Managers
                     string responseFromServer = reader.ReadToEnd();
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(responseFromServer);
-                    XmlNodeList passwordList = doc.GetElementsByTagName("infoResp");
-                    for (int i = 0; i < passwordList.Count; i++)
+                    XmlNodeList responseNodes = doc.GetElementsByTagName("infoResp");
+                    for (int i = 0; i < responseNodes.Count; i++)
                     {
-                        serialReader = passwordList[i].InnerXml;
+                        serialReader = responseNodes[i].InnerXml;
 
                     }
 
@@ -233,10 +233,10 @@ namespace saga_services.Managers
                     string responseFromServer = reader.ReadToEnd();
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(responseFromServer);
-                    XmlNodeList passwordList = doc.GetElementsByTagName("responseData");
-                    for (int i = 0; i < passwordList.Count; i++)
+                    XmlNodeList responseNodes = doc.GetElementsByTagName("responseData");
+                    for (int i = 0; i < responseNodes.Count; i++)
                     {
-                        serialReader = passwordList[i].InnerXml;
+                        serialReader = responseNodes[i].InnerXml;
 
                     }
 
