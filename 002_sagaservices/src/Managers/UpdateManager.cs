@@ -12,7 +12,7 @@ namespace saga_services.Managers
     {
         public static Task DownloadFile(Uri url, String path)
         {
-            Task task = Task.Run(() =>
+            return Task.Run(() =>
             {
                 using (var web = new WebClient())
                 {
@@ -25,7 +25,6 @@ namespace saga_services.Managers
                     catch (Exception err) { Console.WriteLine(err); throw; }
                 }
             });
-            return task;
         }
 
         public static double currentVersion = 1;
@@ -96,8 +95,8 @@ namespace saga_services.Managers
                     }
                     Console.WriteLine("Extracted update...");
 
-                    bool ok = RunCommand("chmod +x /home/operator/Desktop/update/saga-service-update/saga-services/bin/Debug/net5.0/saga-services");
-                    ok = RunCommand("/home/operator/Desktop/UpdateHelper/UpdateHelper/bin/Debug/net5.0/UpdateHelper dev " + ShellQuote(Program.uuid) + " /home/operator/Desktop/update/saga-service-update/saga-services/bin/Debug/net5.0/saga-services");
+                    RunCommand("chmod +x /home/operator/Desktop/update/saga-service-update/saga-services/bin/Debug/net5.0/saga-services");
+                    bool ok = RunCommand("/home/operator/Desktop/UpdateHelper/UpdateHelper/bin/Debug/net5.0/UpdateHelper dev " + ShellQuote(Program.uuid) + " /home/operator/Desktop/update/saga-service-update/saga-services/bin/Debug/net5.0/saga-services");
 
                     if (!ok)
                     {
